@@ -909,9 +909,9 @@ namespace Huissier
             // example, 1000 at 30% becomes 700, and 2 at 90% becomes 1.
             float newValue = Mathf.Max(1f, Mathf.Round(v.dollarValueCurrent * (1f - Plugin.CfgValueLoss.Value / 100f)));
             float mass = Plugin.CfgMassMultiplier.Value;
+            Plugin.Log.LogInfo($"[Huissier] SAISI: {v.name} {v.dollarValueCurrent:0} -> {newValue:0}");
             if (MP) photonView.RPC(nameof(HuissierSealRPC), RpcTarget.All, p.photonView.ViewID, newValue, mass);
             else HuissierSealRPC(p.photonView.ViewID, newValue, mass);
-            Plugin.Log.LogInfo($"[Huissier] SAISI: {v.name} {v.dollarValueCurrent:0} -> {newValue:0}");
         }
 
         [PunRPC]
