@@ -625,6 +625,8 @@ namespace Huissier
 
             if (bestP != targetItem || bestPl != targetPlayer)
             {
+                // A new target gets its path at once, so the old destination is not taken for it.
+                pathTimer = 0f;
                 targetItem = bestP;
                 targetPlayer = bestPl ? bestPl : (bestP && bestP.playerGrabbing.Count > 0 ? bestP.playerGrabbing[0].playerAvatar : null);
                 SyncState();

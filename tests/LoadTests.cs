@@ -18,7 +18,7 @@ public class LoadTests
 
         World.Level.Generate();
         Engine.Run(2f);
-        Assert.Equal(HuissierAI.State.Patrol, World.Huissier.state);
+        Assert.Equal(HuissierAI.State.Patrol, World.Ai.state);
         Assert.False(World.Logged("hierarchy incomplete"));
         Assert.Empty(Engine.Errors);
     }

@@ -46,7 +46,7 @@ internal static class World
 
     internal static bool Logged(string text) { lock (ManualLogSource.Lines) return ManualLogSource.Lines.Any(l => l.Contains(text)); }
 
-    internal static HuissierAI Huissier => Object.FindObjectOfType<HuissierAI>();
+    internal static HuissierAI Ai => Object.FindObjectOfType<HuissierAI>();
     internal static HuissierAI[] All => Object.FindObjectsOfType<HuissierAI>();
 
     /// The Huissier spawned by REPOLib where the plug-in's own spawns put him, facing that way,
@@ -56,7 +56,7 @@ internal static class World
         HuissierAI.SkipTeleportUntil = Time.time + 5f;
         REPOLib.Modules.Enemies.SpawnEnemy(Plugin.Setup, position, Quaternion.LookRotation(facing), false);
         Engine.Run(1.7f);
-        return Huissier;
+        return Ai;
     }
 
     /// A valuable in the player's beam.

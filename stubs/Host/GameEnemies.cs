@@ -121,6 +121,9 @@ public class EnemyNavMeshAgent : MonoBehaviour
         float speed = overrideTimer > 0f ? overrideSpeed : Agent.speed;
         var to = destination - transform.position;
         var step = to.magnitude <= speed * dt ? to : to.normalized * (speed * dt);
+        // A wall in the way stops him: the path does not go through it.
+        var knee = transform.position + Vector3.up * 0.5f;
+        if (Physics.Linecast(knee, knee + step + step.normalized * 0.4f, LayerMask.GetMask("Default"))) return;
         transform.position += step;
         AgentVelocity = step / dt;
     }
