@@ -72,4 +72,23 @@ internal static class World
         p.transform.rotation = Quaternion.LookRotation(Vector3.ProjectOnPlane(toward - p.transform.position, Vector3.up));
 
     internal static Vector3 Body(HuissierAI ai) => ai.transform.position;
+
+    internal static bool RunUntil(System.Func<bool> done, float seconds)
+    {
+        for (float t = 0f; t < seconds && !done(); t += 1f / 60f) Engine.Step();
+        return done();
+    }
+
+    /// The player 2 m in front of him holds a valuable that he stamps; he then reaches for it.
+    internal static ValuableObject Stamped(params string[] settings)
+    {
+        Start(settings);
+        Face(Player, new Vector3(20f, 0f, 17f));
+        var item = Held(1000f);
+        Spawn(new Vector3(20f, 0f, 18f), Vector3.forward);
+        Assert.True(RunUntil(() => item.dollarValueCurrent < 1000f, 5f));
+        return item;
+    }
+
+    internal static bool Shown(string text) => SemiFunc.FocusTexts.Any(t => t.Contains(text));
 }

@@ -228,6 +228,7 @@ namespace UnityEngine.Localization.Settings
 {
     public static class LocalizationSettings
     {
+        static LocalizationSettings() { Engine.OnReset += () => SelectedLocale = null; }
         /// The game's language, settable.
         public static Locale SelectedLocale { get; set; }
     }
