@@ -14,14 +14,20 @@ public class CombatTests
         Health.Hurt(damage, Vector3.zero);
     }
 
-    [Fact]
-    public void J13_HurtFromTheFrontHeSwingsAndFinesFromBehindNothing()
+    /// A player 1.5 m in front of him (or behind him) hurts him.
+    static void HurtFrom(float side)
     {
         Start();
         Spawn(new Vector3(37f, 0f, 37f), Vector3.forward);
-        Player.transform.position = Body(Ai) + Ai.transform.forward * 1.5f;
+        Player.transform.position = Body(Ai) + Ai.transform.forward * (1.5f * side);
         Face(Player, Body(Ai));
         HurtBy(Player, 10);
+    }
+
+    [Fact]
+    public void J13_HurtFromTheFrontHeSwingsAndFinesFromBehindNothing()
+    {
+        HurtFrom(1f);
         Engine.Run(0.6f);
         Assert.Equal(85, Player.playerHealth.health);
         Assert.Single(Player.impulses);
@@ -29,11 +35,7 @@ public class CombatTests
         Engine.Run(4f);
         Assert.Equal(1f, PlayerController.instance.speedMultiplier);
 
-        Start();
-        Spawn(new Vector3(37f, 0f, 37f), Vector3.forward);
-        Player.transform.position = Body(Ai) - Ai.transform.forward * 1.5f;
-        Face(Player, Body(Ai));
-        HurtBy(Player, 10);
+        HurtFrom(-1f);
         Engine.Run(1f);
         Assert.Equal(100, Player.playerHealth.health);
         Assert.Empty(Player.impulses);
@@ -42,11 +44,7 @@ public class CombatTests
     [Fact]
     public void SteppingBackDuringTheWindUpDodgesTheSwing()
     {
-        Start();
-        Spawn(new Vector3(37f, 0f, 37f), Vector3.forward);
-        Player.transform.position = Body(Ai) + Ai.transform.forward * 1.5f;
-        Face(Player, Body(Ai));
-        HurtBy(Player, 10);
+        HurtFrom(1f);
         Engine.Run(0.1f);
         Player.transform.position = Body(Ai) + Ai.transform.forward * 3f;
         Engine.Run(0.8f);
