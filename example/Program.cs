@@ -13,5 +13,5 @@ var vase = ValuableObject.Create("Valuable Vase", 1000f, player.physGrabber.Hold
 player.physGrabber.Grab(vase.physGrabObject);
 level.Generate();
 
-Engine.Run(20f);
+Engine.Run(32f);
 System.Console.WriteLine($"[Example] the vase is worth ${vase.dollarValueCurrent:0}.");

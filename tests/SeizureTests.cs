@@ -96,6 +96,7 @@ public class SeizureTests
         Assert.True(Vector3.Distance(item.transform.position, new Vector3(37.5f, 0f, 37.5f)) < 2.5f);
         Engine.Run(3f);
         Assert.Equal(HuissierAI.State.Patrol, ai.state);
+        Assert.Single(BepInEx.Logging.ManualLogSource.Lines, l => l.Contains("Confiscated Vase"));
     }
 
     [Fact]
