@@ -53,7 +53,6 @@ namespace Photon.Pun
         [NonSerialized] private int viewId;
         public Player Owner;
         public int ViewID => viewId;
-        public bool IsMine => Owner == null ? PhotonNetwork.IsMasterClient : Owner == PhotonNetwork.LocalPlayer;
 
         private void Awake() { viewId = ++lastId; views[viewId] = this; }
         private void OnDestroy() => views.Remove(viewId);

@@ -28,7 +28,6 @@ namespace UnityEngine
             set { while (submeshes.Count < value) submeshes.Add(new int[0]); submeshes.RemoveRange(value, submeshes.Count - value); }
         }
         public void SetTriangles(int[] triangles, int submesh) => submeshes[submesh] = triangles;
-        public int[] GetTriangles(int submesh) => submeshes[submesh];
         public void RecalculateBounds()
         {
             bounds = new Bounds(vertices.Length > 0 ? vertices[0] : Vector3.zero, Vector3.zero);
@@ -70,13 +69,10 @@ namespace UnityEngine
         }
         public bool HasProperty(string n) => shader != null && shader.properties.Contains(n);
         public void SetFloat(string n, float v) => values[n] = v;
-        public float GetFloat(string n) => values.TryGetValue(n, out var v) ? (float)v : 0f;
         public void SetColor(string n, Color v) => values[n] = v;
-        public Color GetColor(string n) => values.TryGetValue(n, out var v) ? (Color)v : default;
         public void SetTexture(string n, Texture v) => values[n] = v;
         public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
     }
 
     public class Texture : Object
@@ -110,7 +106,6 @@ namespace UnityEngine
     {
         private readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
         public void SetColor(int id, Color c) => colors[id] = c;
-        public Color GetColor(int id) => colors.TryGetValue(id, out var c) ? c : default;
     }
 
     public class MeshFilter : Component { public Mesh sharedMesh; }
@@ -128,8 +123,6 @@ namespace UnityEngine
         }
         public void SetPropertyBlock(MaterialPropertyBlock block) => blocks[-1] = block;
         public void SetPropertyBlock(MaterialPropertyBlock block, int materialIndex) => blocks[materialIndex] = block;
-        /// The block last set for a material slot (the engine's part, what would be drawn).
-        public MaterialPropertyBlock PropertyBlock(int materialIndex) => blocks.TryGetValue(materialIndex, out var b) ? b : null;
         public virtual Bounds bounds
         {
             get
