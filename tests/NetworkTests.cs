@@ -35,9 +35,7 @@ public class NetworkTests
     public void J18_AClientReportsItsBagAndTheHostSeizesOnIt()
     {
         Start();
-        GameManager.gameMode = 1;
-        var host = new Photon.Realtime.Player(9, "Host");
-        PhotonNetwork.SetMasterClient(host);
+        JoinAsClient();
         PlayerController.instance.gameObject.AddComponent<StorageComponent>().StorageManager.Stored.Add(800);
         Spawn(new Vector3(10f, 0f, 10f), Vector3.forward);
         Engine.Run(2f);
@@ -83,9 +81,7 @@ public class NetworkTests
     public void J19_AClientFollowsTheHostsStateAndIgnoresAnyoneElse()
     {
         Start();
-        GameManager.gameMode = 1;
-        var host = new Photon.Realtime.Player(9, "Host");
-        PhotonNetwork.SetMasterClient(host);
+        var host = JoinAsClient();
         var item = Held(1000f);
         var ai = Spawn(new Vector3(20f, 0f, 18f), Vector3.forward);
         Engine.Run(4f);

@@ -1,6 +1,5 @@
 using System.Linq;
 using Huissier;
-using Photon.Pun;
 using UnityEngine;
 using Xunit;
 using static World;
@@ -58,8 +57,7 @@ public class SpawnTests
         Assert.Single(All);
 
         Start("Spawn.BonusChance=100", "Spawn.PoolWeight=0");
-        GameManager.gameMode = 1;
-        PhotonNetwork.SetMasterClient(new Photon.Realtime.Player(2, "Host"));
+        JoinAsClient();
         Level.Generate();
         Engine.Run(6f);
         Assert.Null(Ai);
@@ -93,8 +91,7 @@ public class SpawnTests
         Assert.True(Logged("[Debug] Spawn key only works inside a level."));
 
         Start("Debug.EnableSpawnKey=true");
-        GameManager.gameMode = 1;
-        PhotonNetwork.SetMasterClient(new Photon.Realtime.Player(2, "Host"));
+        JoinAsClient();
         Input.Press(KeyCode.F11);
         Engine.Step();
         Assert.Null(Ai);

@@ -44,6 +44,15 @@ internal static class World
         Player = PlayerAvatar.Create("Player", new Vector3(20f, 0f, 20f));
     }
 
+    /// A multiplayer game in which another player is the host and this peer a client.
+    internal static Photon.Realtime.Player JoinAsClient()
+    {
+        GameManager.gameMode = 1;
+        var host = new Photon.Realtime.Player(9, "Host");
+        Photon.Pun.PhotonNetwork.SetMasterClient(host);
+        return host;
+    }
+
     internal static bool Logged(string text) { lock (ManualLogSource.Lines) return ManualLogSource.Lines.Any(l => l.Contains(text)); }
 
     internal static HuissierAI Ai => Object.FindObjectOfType<HuissierAI>();
