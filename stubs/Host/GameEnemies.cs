@@ -257,10 +257,10 @@ public class EnemyDirector : MonoBehaviour
     /// The game spawns what it drew, each at a level point.
     public void SpawnDrawn()
     {
+        var points = LevelGenerator.Instance.LevelPathPoints.Where(p => !p.Truck).ToList();
         foreach (var setup in enemyList)
             foreach (var r in setup.spawnObjects)
             {
-                var points = LevelGenerator.Instance.LevelPathPoints.Where(p => !p.Truck).ToList();
                 var at = points[Random.Range(0, points.Count)].transform.position;
                 var parent = Object.Instantiate(r.Prefab, at, Quaternion.identity).GetComponent<EnemyParent>();
                 enemiesSpawned.Add(parent);

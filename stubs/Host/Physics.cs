@@ -109,7 +109,7 @@ namespace UnityEngine
         public static bool queriesHitBackfaces;
         private static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
 
-        private static IEnumerable<Collider> Live => Engine.components.OfType<Collider>().Where(c => c.Live).ToList();
+        private static List<Collider> Live => Engine.components.OfType<Collider>().Where(c => c.Live).ToList();
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
@@ -169,7 +169,8 @@ namespace UnityEngine
             foreach (var rb in bodies)
                 if (!rb.isKinematic && rb.linearVelocity != Vector3.zero) rb.position += rb.linearVelocity * dt;
 
-            var cols = Live.ToList();
+            var cols = Live;
+            var box = cols.ToDictionary(c => c, c => c.bounds);
             var now = new HashSet<(Collider, Collider)>();
             foreach (var a in cols)
             {
@@ -179,7 +180,7 @@ namespace UnityEngine
                 {
                     if (b == a || b.isTrigger || b.attachedRigidbody == ra) continue;
                     var key = a.GetHashCode() < b.GetHashCode() ? (a, b) : (b, a);
-                    if (now.Contains(key) || !a.bounds.Intersects(b.bounds)) continue;
+                    if (now.Contains(key) || !box[a].Intersects(box[b])) continue;
                     now.Add(key);
                     if (touching.Contains(key)) continue;
                     var rb = b.attachedRigidbody;
