@@ -1380,7 +1380,7 @@ namespace Huissier
             bodySpeed = Damp(bodySpeed, speed, 8f, dt);
             // Walk weight reaches 1 at a smoothed speed of 1.4 m/s.
             float w = Mathf.Clamp01(bodySpeed / 1.4f);
-            walkPhase += (step.magnitude / 1.7f) * Mathf.PI * 2f * (speed > 15f ? 0f : 1f);
+            walkPhase += (step.magnitude / 1.7f) * Mathf.PI * 2f * (step.magnitude > 15f * dt ? 0f : 1f);
             float s = Mathf.Sin(walkPhase);
             float s2 = Mathf.Cos(walkPhase);
 

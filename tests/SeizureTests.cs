@@ -111,6 +111,11 @@ public class SeizureTests
         Assert.Contains(Sound.Played, s => s.clip == "hunter footstep");
         var eye = ai.transform.parent.GetComponentInChildren<Light>();
         Assert.True(eye.intensity < 1f);
+        // A teleport mid-stride (half a stride cycle off) is no step: no footstep on that frame.
+        Sound.Played.Clear();
+        ai.GetComponent<Enemy>().EnemyTeleported(Body(ai) + ai.transform.forward * 0.85f * 21f);
+        Engine.Step();
+        Assert.DoesNotContain(Sound.Played, s => s.clip == "hunter footstep");
 
         Player.transform.position = Body(ai) + ai.transform.forward * 2f;
         Face(Player, Body(ai));
