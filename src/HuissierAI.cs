@@ -508,7 +508,7 @@ namespace Huissier
                         float d = Flat(targetPlayer.transform.position - erb.transform.position).magnitude;
                         // The chase is dropped if the target stays within 3 m without being
                         // reachable for over 3 s, for example on a ledge or behind a railing.
-                        bool inReach = d < 1.8f && Reach.CanStrike((erb.transform.position + Vector3.up * 0.7f), targetPlayer, 2.4f, IsMine);
+                        bool inReach = d < 1.8f && Reach.CanStrike(StrikeOrigin, targetPlayer, 2.4f, IsMine);
                         if (seen && riposteCooldown <= 0f && inReach)
                         {
                             angryHit = true;
@@ -516,8 +516,8 @@ namespace Huissier
                             SetState(State.Riposte);
                         }
                         // close by but out of reach for too long: dropped
-                        if (d >= 3f || inReach) unreachT = 0f; else unreachT += dt;
-                        if (unreachT > 3f) { unreachT = 0f; EndAnger("can't reach"); break; }
+                        if (d >= Reach.UnreachableNear || inReach) unreachT = 0f; else unreachT += dt;
+                        if (unreachT > Reach.UnreachableTime) { unreachT = 0f; EndAnger("can't reach"); break; }
                     }
                     break;
 
@@ -1559,7 +1559,7 @@ namespace Huissier
 
             foreach (KeyValuePair<string, Vector3> kv in pose)
                 if (J.TryGetValue(kv.Key, out Transform tr)) tr.localRotation = Quaternion.Euler(kv.Value);
-            model.localPosition = new Vector3(0f, -0.5f + bob, 0f);
+            model.localPosition = new Vector3(0f, -PrefabBuilder.RigidbodyHeight + bob, 0f);
 
             // hat: lifted a little while waiting
             Transform hat = J["hat"];
