@@ -25,7 +25,7 @@ internal static class PrefabBuilder
         var vanilla = Resource.Load<GameObject>("Enemies/Enemy - Valuable Thrower");
         if (vanilla == null) throw new Exception("Vanilla prefab 'Enemies/Enemy - Valuable Thrower' not found");
 
-        var root = UnityEngine.Object.Instantiate(vanilla, Plugin.Holder!.transform);
+        var root = UnityEngine.Object.Instantiate(vanilla, Plugin.Holder.transform);
         root.name = "Enemy - Huissier";
 
         var enable     = root.transform.Find("Enable");
@@ -220,7 +220,7 @@ internal static class PrefabBuilder
         // Stamp nozzle: the tip below the forearm.
         var nozzle = new GameObject("StampTip").transform;
         nozzle.SetParent(byName["forearm_r"], false);
-        nozzle.localPosition = new Vector3(0f, -0.4545f, 0f);
+        nozzle.localPosition = new Vector3(0f, ModelLayout.StampFaceY, 0f);
 
         // Briefcase mouth.
         var mouth = new GameObject("BriefcaseMouth").transform;
