@@ -98,13 +98,13 @@ namespace Huissier
 
             CfgWalkSpeed = Config.Bind("Seizure", "WalkSpeed", 2.2f, new ConfigDescription("Walking speed in m/s (it never runs).", new AcceptableValueRange<float>(0.5f, 6f)));
             CfgGazeRange = Config.Bind("Seizure", "GazeRange", 3f, new ConfigDescription("Distance (m) at which it inspects a player carrying loot.", new AcceptableValueRange<float>(1f, 10f)));
-            CfgGazeTime = Config.Bind("Seizure", "GazeTime", 3f, new ConfigDescription("Seconds of inspection (in range and in sight) before it stamps what you carry.", new AcceptableValueRange<float>(0.5f, MinPlayerDistance)));
+            CfgGazeTime = Config.Bind("Seizure", "GazeTime", 3f, new ConfigDescription("Seconds of inspection (in range and in sight) before it stamps what you carry.", new AcceptableValueRange<float>(0.5f, 15f)));
             CfgValueLoss = Config.Bind("Seizure", "ValueLoss", 40, new ConfigDescription("Value lost (%) by a seized object.", new AcceptableValueRange<int>(0, 95)));
             CfgMassMultiplier = Config.Bind("Seizure", "MassMultiplier", 2f, new ConfigDescription("Mass multiplier of a seized object.", new AcceptableValueRange<float>(1f, 5f)));
             CfgTearShake = Config.Bind("Seizure", "TearShakeSeconds", 2f, new ConfigDescription("Seconds of vigorous shaking to tear the seal off (0 = seals cannot be torn). Paused while the Huissier watches the item (within 6 m, in front of it).", new AcceptableValueRange<float>(0f, 10f)));
             CfgAppeal = Config.Bind("Seizure", "AppealTime", 25f, new ConfigDescription("Appeal: an item taken back from its archives, or won in a tug of war, is left alone this long (s). 0 = off.", new AcceptableValueRange<float>(0f, 300f)));
             CfgTug = Config.Bind("Seizure", "TugOfWar", true, "A sealed item in someone's hands is not confiscated at once: he grips it and pulls, its holders pull back (each teammate holding it with the beam pulls too). Off = taken at once, as before.");
-            CfgTugTime = Config.Bind("Seizure", "TugTime", 3f, new ConfigDescription("Length of a tug of war (s). Solo, back away from him to win; two holders win by holding on.", new AcceptableValueRange<float>(0.5f, MinPlayerDistance)));
+            CfgTugTime = Config.Bind("Seizure", "TugTime", 3f, new ConfigDescription("Length of a tug of war (s). Solo, back away from him to win; two holders win by holding on.", new AcceptableValueRange<float>(0.5f, 15f)));
             CfgTugStun = Config.Bind("Seizure", "TugStun", 3f, new ConfigDescription("Losing a tug of war leaves him staggering this long (s).", new AcceptableValueRange<float>(0f, 20f)));
             CfgSeizeBag = Config.Bind("Seizure", "SeizeIRSBag", true, "With InternalRevenueStorage: if you have stored items, it seizes the whole bag.");
 
