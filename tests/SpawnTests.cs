@@ -150,9 +150,6 @@ public class SpawnTests
         Engine.Step();
         Input.Press(KeyCode.F11);
         Engine.Step();
-        Assert.Single(ManualLines("[Debug] Huissier"));
+        Assert.Single(BepInEx.Logging.ManualLogSource.Lines, l => l.Contains("[Debug] Huissier"));
     }
-
-    static System.Collections.Generic.IEnumerable<string> ManualLines(string text) =>
-        BepInEx.Logging.ManualLogSource.Lines.Where(l => l.Contains(text)).ToList();
 }
