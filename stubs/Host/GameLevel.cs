@@ -248,11 +248,7 @@ public static class Game
         Resources.Put("Valuables/03 Medium/Valuable Manor Vase", vase);
     }
 
-    private static GameObject Asset(string name)
-    {
-        var go = new GameObject(name) { asset = true };
-        return go;
-    }
+    private static GameObject Asset(string name) => new GameObject(name) { asset = true };
 
     private static GameObject Part(Transform parent, string name, int layer = 0)
     {
